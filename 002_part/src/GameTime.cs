@@ -1,0 +1,12 @@
+using UnityEngine;
+
+/// <summary>
+/// Only calls the base Init.
+/// </summary>
+public class GameTime : GameBehaviour
+{
+    public override void Init()
+    {
+        base.Init();
+    }
+}
