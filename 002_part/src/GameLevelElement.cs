@@ -36,7 +36,7 @@ public class GameLevelElement : GameBehaviour
 	bool IsProcedural
 	{
 		get {
-			return type == LevelElementType.Straight || type == LevelElementType.Boost || type == LevelElementType.Preview ||
+			return type == LevelElementType.Standard || type == LevelElementType.Boost || type == LevelElementType.Preview ||
 					type == LevelElementType.UTurnLeft || type == LevelElementType.UTurnRight;
 		}
 	}

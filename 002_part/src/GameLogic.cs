@@ -122,7 +122,7 @@ public class GameLogic : GameBehaviour
         yield return new WaitForSeconds(1);
         
         // wait until pressed flying mode
-        while (_gui.player._status == PlayerStatus.Normal)
+        while (_gui.player._status == PlayerStatus.Car)
         {
             _gui.infoText.text = "Press and hold the 'Space' Key to float";
             yield return new WaitForSeconds(0.1f);
