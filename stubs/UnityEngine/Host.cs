@@ -129,6 +129,13 @@ namespace UnityEngine
 				if (b && (b.enabled || name[0] != 'U' && name[0] != 'F')) Send(b, name, args);
 		}
 
+		/// <summary>Start for each new behaviour, also for those the others' Start makes.</summary>
+		static void StartAll()
+		{
+			for (List<MonoBehaviour> fresh; (fresh = Behaviours().Where(b => b && b.enabled && !b.started).ToList()).Count > 0;)
+				foreach (MonoBehaviour b in fresh) { b.started = true; Send(b, "Start"); }
+		}
+
 		/// <summary>Runs one coroutine to its next yield; false once it has ended.</summary>
 		internal static bool Step(Coroutine co)
 		{
@@ -148,6 +155,7 @@ namespace UnityEngine
 			float dt = Time.captureFramerate > 0 ? 1f / Time.captureFramerate : frameTime > 0 ? frameTime : 1 / 60f;
 			Time.time += dt;
 			Network.Poll();
+			StartAll();
 			while (fixedTime + Time.fixedDeltaTime <= Time.time)
 			{
 				fixedTime += Time.fixedDeltaTime;
@@ -156,8 +164,7 @@ namespace UnityEngine
 				Physics.Step(Time.fixedDeltaTime);
 			}
 			Time.deltaTime = dt;
-			foreach (MonoBehaviour b in Behaviours())
-				if (b && b.enabled && !b.started) { b.started = true; Send(b, "Start"); }
+			StartAll();
 			Broadcast("Update");
 			foreach (Coroutine co in coroutines.ToList())
 				if (!co.owner || !co.owner.go) coroutines.Remove(co);
