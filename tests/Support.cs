@@ -41,12 +41,12 @@ static class Run
 		return output;
 	}
 
-	/// <summary>The program itself, as a second process reading the given lines.</summary>
+	/// <summary>The program itself, as a second process in a folder of its own, reading the given lines.</summary>
 	public static Process Program(params string[] lines)
 	{
-		var start = new ProcessStartInfo("dotnet", "Game.dll")
+		var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Game.dll"))
 		{
-			WorkingDirectory = AppContext.BaseDirectory,
+			WorkingDirectory = Directory.CreateTempSubdirectory().FullName,
 			RedirectStandardInput = true,
 			RedirectStandardOutput = true,
 		};
