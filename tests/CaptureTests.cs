@@ -16,11 +16,9 @@ public class CaptureTests
 	[Fact]
 	public void ControlCOpensTheWindowAndQuittingClosesTheRecording()
 	{
-		var program = Run.Program("wait 0.2", "press LeftControl", "tap C", "wait 0.1", "tap S", "wait 0.3", "quit");
-		string output = program.StandardOutput.ReadToEnd();
-		program.WaitForExit();
-		Assert.Contains("capture: window opened, 1024x768\n", output);
-		Assert.InRange(File.ReadAllLines(Path.Combine(program.StartInfo.WorkingDirectory, "capture_frames.txt")).Length, 9, 12);
+		using Peer program = Run.Program("wait 0.2", "press LeftControl", "tap C", "wait 0.1", "tap S", "wait 0.3", "quit");
+		Assert.Contains("capture: window opened, 1024x768\n", program.Quit());
+		Assert.InRange(File.ReadAllLines(Path.Combine(program.process.StartInfo.WorkingDirectory, "capture_frames.txt")).Length, 9, 12);
 	}
 
 	[Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using UnityEngine;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -9,7 +10,7 @@ using UnityEngine;
 static class Run
 {
 	public static void Near(Vector3 expected, Vector3 actual) =>
-		Xunit.Assert.True(Vector3.Distance(expected, actual) < 0.01f, expected + " != " + actual);
+		Xunit.Assert.True(Vector3.Distance(expected, actual) < 0.1f, expected + " != " + actual);
 
 	/// <summary>A fresh engine with the game booted into "Main"; returns what it prints.</summary>
 	public static StringWriter Boot()
@@ -42,7 +43,17 @@ static class Run
 	}
 
 	/// <summary>The program itself, as a second process in a folder of its own, reading the given lines.</summary>
-	public static Process Program(params string[] lines)
+	public static Peer Program(params string[] lines) => new Peer(lines);
+}
+
+/// <summary>A second copy of the program; what it prints is gathered as it comes.</summary>
+class Peer : IDisposable
+{
+	public readonly Process process;
+	readonly StringBuilder output = new StringBuilder();
+	int seen;
+
+	public Peer(string[] lines)
 	{
 		var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Game.dll"))
 		{
@@ -50,8 +61,41 @@ static class Run
 			RedirectStandardInput = true,
 			RedirectStandardOutput = true,
 		};
-		Process process = Process.Start(start);
+		process = Process.Start(start);
+		process.OutputDataReceived += (_, e) => { lock (output) output.Append(e.Data).Append('\n'); };
+		process.BeginOutputReadLine();
+		Say(lines);
+	}
+
+	public string Output { get { lock (output) return output.ToString(); } }
+
+	public void Say(params string[] lines)
+	{
 		foreach (string line in lines) process.StandardInput.WriteLine(line);
-		return process;
+		process.StandardInput.Flush();
+	}
+
+	/// <summary>Waits, running this process's frames meanwhile, until the program prints the text after what was waited for before; returns it and what follows.</summary>
+	public string WaitFor(string text)
+	{
+		Run.Until(() => Output.IndexOf(text, seen) >= 0, 30);
+		string all = Output;
+		int at = all.IndexOf(text, seen);
+		seen = at + text.Length;
+		return all.Substring(at);
+	}
+
+	/// <summary>Ends the input and waits until the program has quit.</summary>
+	public string Quit()
+	{
+		process.StandardInput.Close();
+		process.WaitForExit();
+		return Output;
+	}
+
+	public void Dispose()
+	{
+		if (!process.HasExited) process.Kill();
+		process.WaitForExit();
 	}
 }

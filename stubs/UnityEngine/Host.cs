@@ -230,8 +230,9 @@ namespace UnityEngine
 						Log($"text {t.name}: \"{t.text}\"");
 					break;
 				case "find":
-					GameObject found = GameObject.Find(arg);
-					Log(found ? $"found {arg} at {found.transform.position}" : $"no {arg}");
+					List<GameObject> found = SceneObjects().Where(g => g.name == arg).ToList();
+					if (found.Count == 0) Log("no " + arg);
+					foreach (GameObject g in found) Log($"found {arg} at {g.transform.position}");
 					break;
 				case "quit": Quit(); break;
 				default: Log("unknown command: " + line); break;

@@ -86,7 +86,7 @@ namespace UnityEngine
 		static TcpListener listener;
 		static readonly List<Peer> peers = new List<Peer>();
 		static readonly ConcurrentQueue<(Peer, Message)> incoming = new ConcurrentQueue<(Peer, Message)>();
-		static readonly List<Message> buffer = new List<Message>();
+		internal static readonly List<Message> buffer = new List<Message>();
 		static readonly HashSet<int> sendingDisabled = new HashSet<int>();
 		static int nextPlayer, nextView, levelPrefix, testPolls;
 		static float lastSync;
@@ -207,7 +207,7 @@ namespace UnityEngine
 		{
 			var m = new Message { kind = 'I', sender = player.index, view = (player.index + 1) * 100000 + ++nextView, group = group, name = prefab.name, args = new object[] { position, rotation } };
 			GameObject made = Make(m);
-			Relay(m, null, true, true);
+			Post(m, true, true);
 			return made;
 		}
 
@@ -229,7 +229,7 @@ namespace UnityEngine
 		public static void DestroyPlayerObjects(NetworkPlayer owner)
 		{
 			DestroyOwned(owner.index);
-			Relay(new Message { kind = 'D', sender = owner.index }, null, false, false);
+			Post(new Message { kind = 'D', sender = owner.index }, false, false);
 		}
 
 		static void DestroyOwned(int owner)
@@ -248,13 +248,17 @@ namespace UnityEngine
 			}
 			var m = new Message { kind = 'R', sender = player.index, view = view.viewID.id, name = name, mode = mode, target = target, group = view.group, prefix = levelPrefix, args = args };
 			bool local = mode == (int)RPCMode.All || mode == (int)RPCMode.AllBuffered || mode == (int)RPCMode.Server && isServer || mode < 0 && target == player.index;
+			// Sent before it runs here, so what the call changes reaches only later messages.
+			if (!sendingDisabled.Contains(view.group) && !(local && mode < 0))
+				Post(m, mode != (int)RPCMode.Server && mode >= 0, mode >= (int)RPCMode.OthersBuffered);
 			if (local) Call(view, m);
-			if (local && mode < 0) return;
-			if (!sendingDisabled.Contains(view.group))
-			{
-				if (isServer) Relay(m, null, mode != (int)RPCMode.Server && mode >= 0, mode >= (int)RPCMode.OthersBuffered);
-				else lock (peers) foreach (Peer p in peers) Write(p, m);
-			}
+		}
+
+		// A client hands everything to the server, which sends it on.
+		static void Post(Message m, bool toAll, bool buffered)
+		{
+			if (isServer) Relay(m, null, toAll, buffered);
+			else lock (peers) foreach (Peer p in peers) Write(p, m);
 		}
 
 		// Server: sends a message on to the clients it is for, and keeps it if buffered.
@@ -353,7 +357,7 @@ namespace UnityEngine
 			foreach (NetworkView v in Views().Where(v => v.isMine && v.observed is Rigidbody && !sendingDisabled.Contains(v.group)).ToList())
 			{
 				var m = new Message { kind = 'S', view = v.viewID.id, args = new object[] { v.transform.position, v.transform.rotation, ((Rigidbody)v.observed).velocity } };
-				lock (peers) foreach (Peer p in peers) if (p.player.index >= 0) Write(p, m);
+				Post(m, true, false);
 			}
 		}
 

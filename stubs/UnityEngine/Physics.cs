@@ -296,7 +296,7 @@ namespace UnityEngine
 			Physics.Cast(transform.position, down, suspensionDistance + radius, ~0, c => c.isTrigger || c.transform.root == root, out hit);
 			float inertia = Math.Max(mass * radius * radius / 2, 1e-3f);
 			float drive = motorTorque, brake = brakeTorque * dt / inertia;
-			wheelHit = default;
+			wheelHit = grounded ? new WheelHit { point = hit.point, normal = hit.normal, collider = hit.collider } : default;
 			if (grounded && body && !body.isKinematic)
 			{
 				Vector3 n = hit.normal;
@@ -316,7 +316,9 @@ namespace UnityEngine
 				body.AddForceAtPosition(n * up + heading * forward + side * sideways, hit.point);
 
 				drive -= forward * radius;
-				wheelHit = new WheelHit { point = hit.point, normal = n, collider = hit.collider, force = up, forwardSlip = slip, sidewaysSlip = sideSlip };
+				wheelHit.force = up;
+				wheelHit.forwardSlip = slip;
+				wheelHit.sidewaysSlip = sideSlip;
 			}
 			spin += drive / inertia * dt;
 			spin = Math.Abs(spin) <= brake ? 0 : spin - Math.Sign(spin) * brake;
