@@ -123,10 +123,13 @@ namespace UnityEngine
 		internal static IEnumerable<MonoBehaviour> Behaviours() =>
 			SceneObjects().ToList().SelectMany(g => g.components.OfType<MonoBehaviour>().ToList());
 
+		// The frame's own messages reach only enabled behaviours; the others reach every one.
+		static readonly HashSet<string> frameMessages = new HashSet<string> { "FixedUpdate", "Update", "OnRenderObject", "OnGUI" };
+
 		internal static void Broadcast(string name, params object[] args)
 		{
 			foreach (MonoBehaviour b in Behaviours())
-				if (b && (b.enabled || name[0] != 'U' && name[0] != 'F')) Send(b, name, args);
+				if (b && (b.enabled || !frameMessages.Contains(name))) Send(b, name, args);
 		}
 
 		/// <summary>Start for each new behaviour, also for those the others' Start makes.</summary>

@@ -16,10 +16,10 @@ using System.Threading;
 
 namespace UnityEngine
 {
-	public enum RPCMode { Server, Others, All, OthersBuffered = 5, AllBuffered = 6 }
+	public enum RPCMode { Server, Others, All, OthersBuffered, AllBuffered }
 	public enum NetworkPeerType { Disconnected, Server, Client, Connecting }
-	public enum NetworkConnectionError { NoError, ConnectionFailed = 15, CreateSocketOrThreadFailure = -1 }
-	public enum NetworkDisconnection { LostConnection = 20, Disconnected = 19 }
+	public enum NetworkConnectionError { NoError, ConnectionFailed, CreateSocketOrThreadFailure }
+	public enum NetworkDisconnection { LostConnection, Disconnected }
 	public enum ConnectionTesterStatus
 	{
 		Error, Undetermined, PublicIPIsConnectable, PublicIPPortBlocked, PublicIPNoServerStarted,
