@@ -29,7 +29,6 @@ namespace UnityEngine
 		public static Vector3 Cross(Vector3 a, Vector3 b) => U(SN.Vector3.Cross(a.N, b.N));
 		public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
 		public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-		public static Vector3 Project(Vector3 v, Vector3 n) => n * (Dot(v, n) / Math.Max(Dot(n, n), 1e-12f));
 		public static float Angle(Vector3 a, Vector3 b)
 		{
 			float d = MathF.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
@@ -115,7 +114,6 @@ namespace UnityEngine
 			new Matrix4x4(SN.Matrix4x4.CreateScale(s.N) * SN.Matrix4x4.CreateFromQuaternion(r.N) * SN.Matrix4x4.CreateTranslation(t.N));
 		public Matrix4x4 inverse { get { SN.Matrix4x4.Invert(n, out var i); return new Matrix4x4(i); } }
 		public Vector3 MultiplyPoint(Vector3 v) => Vector3.U(SN.Vector3.Transform(v.N, n));
-		public Vector3 MultiplyPoint3x4(Vector3 v) => MultiplyPoint(v);
 		public Vector3 MultiplyVector(Vector3 v) => Vector3.U(SN.Vector3.TransformNormal(v.N, n));
 		public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new Matrix4x4(b.n * a.n);
 	}
@@ -127,7 +125,6 @@ namespace UnityEngine
 		public static int Abs(int i) => Math.Abs(i);
 		public static float Min(float a, float b) => Math.Min(a, b);
 		public static float Max(float a, float b) => Math.Max(a, b);
-		public static float Sqrt(float f) => MathF.Sqrt(f);
 		public static float Atan2(float y, float x) => MathF.Atan2(y, x);
 		public static int RoundToInt(float f) => (int)Math.Round(f);
 		public static int FloorToInt(float f) => (int)Math.Floor(f);
@@ -168,7 +165,6 @@ namespace UnityEngine
 		static readonly System.Random rng = new System.Random();
 		public static float value => (float)rng.NextDouble();
 		public static int Range(int min, int max) => max > min ? rng.Next(min, max) : min;
-		public static float Range(float min, float max) => min + (max - min) * value;
 	}
 
 	public struct Color
@@ -177,7 +173,6 @@ namespace UnityEngine
 		public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
 		public Color(float r, float g, float b) : this(r, g, b, 1) {}
 		public static Color white => new Color(1, 1, 1, 1);
-		public static Color black => new Color(0, 0, 0, 1);
 		public static Color red => new Color(1, 0, 0, 1);
 		public static Color clear => new Color(0, 0, 0, 0);
 		public static Color operator *(Color c, float f) => new Color(c.r * f, c.g * f, c.b * f, c.a * f);

@@ -50,7 +50,6 @@ namespace UnityEngine
 
 	public class Renderer : Component
 	{
-		public bool enabled = true;
 		public Material sharedMaterial;
 		[NonSerialized] bool instanced;
 		/// <summary>The renderer's own copy of its material, made on first use.</summary>
@@ -65,7 +64,7 @@ namespace UnityEngine
 		}
 	}
 	public class MeshRenderer : Renderer {}
-	public class TrailRenderer : Renderer { public float startWidth = 1, endWidth = 1; }
+	public class TrailRenderer : Renderer { public float endWidth = 1; }
 
 	public class ParticleEmitter : Component
 	{
@@ -98,11 +97,7 @@ namespace UnityEngine
 		public Material material { get => _material ??= new Material(); set => _material = value; }
 	}
 
-	public class GUITexture : Behaviour
-	{
-		public Texture texture;
-		public Rect pixelInset;
-	}
+	public class GUITexture : Behaviour { public Rect pixelInset; }
 
 	/// <summary>Draws nothing: counts the vertices given to it in the current frame.</summary>
 	public static class GL

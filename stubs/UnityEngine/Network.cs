@@ -41,7 +41,6 @@ namespace UnityEngine
 	{
 		internal int id;
 		internal NetworkViewID(int id) { this.id = id; }
-		public override string ToString() => "ViewID " + id;
 	}
 
 	public class NetworkView : Behaviour

@@ -88,7 +88,6 @@ namespace UnityEngine
 		[NonSerialized] public string tag = "Untagged";
 		[NonSerialized] public int layer;
 
-		public GameObject() : this("New Game Object") {}
 		public GameObject(string name)
 		{
 			this.name = name;

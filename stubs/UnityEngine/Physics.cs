@@ -37,7 +37,6 @@ namespace UnityEngine
 	public class MeshFilter : Component
 	{
 		public Mesh mesh;
-		public Mesh sharedMesh { get => mesh; set => mesh = value; }
 	}
 
 	public struct Ray
@@ -51,7 +50,6 @@ namespace UnityEngine
 		public Vector3 point, normal;
 		public float distance;
 		public Collider collider;
-		public Transform transform => collider.transform;
 	}
 
 	public abstract class Collider : Component
@@ -205,7 +203,6 @@ namespace UnityEngine
 		public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
 		public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 		public void MoveRotation(Quaternion rotation) => transform.rotation = rotation;
-		public void AddForce(Vector3 f) => force += f;
 		public void AddForceAtPosition(Vector3 f, Vector3 position)
 		{
 			force += f;
