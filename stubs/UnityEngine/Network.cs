@@ -87,7 +87,7 @@ namespace UnityEngine
 		static readonly ConcurrentQueue<(Peer, Message)> incoming = new ConcurrentQueue<(Peer, Message)>();
 		internal static readonly List<Message> buffer = new List<Message>();
 		static readonly HashSet<int> sendingDisabled = new HashSet<int>();
-		static int nextPlayer, nextView, levelPrefix, testPolls;
+		static int nextPlayer, nextView, levelPrefix, testPolls, maxConnections;
 		static float lastSync;
 		internal static int sceneViews;
 
@@ -135,6 +135,7 @@ namespace UnityEngine
 			peerType = NetworkPeerType.Server;
 			player = new NetworkPlayer(0);
 			nextPlayer = 1;
+			maxConnections = connections;
 			buffer.Clear();
 			TcpListener l = listener;
 			new Thread(() =>
@@ -146,7 +147,7 @@ namespace UnityEngine
 						TcpClient tcp = l.AcceptTcpClient();
 						var peer = new Peer { tcp = tcp, writer = new BinaryWriter(tcp.GetStream()), player = new NetworkPlayer(-1) };
 						incoming.Enqueue((peer, new Message { kind = 'J' }));
-						Read(peer);
+						new Thread(() => Read(peer)) { IsBackground = true }.Start();
 					}
 				}
 				catch (Exception) {}
@@ -291,7 +292,12 @@ namespace UnityEngine
 			switch (m.kind)
 			{
 				case 'J':
-					if (!isServer) { from.tcp.Close(); return; }
+					if (!isServer || connections.Length >= maxConnections)
+					{
+						Write(from, new Message { kind = 'F' });
+						from.tcp.Close();
+						return;
+					}
 					from.player = new NetworkPlayer(nextPlayer++);
 					lock (peers) peers.Add(from);
 					Write(from, new Message { kind = 'W', target = from.player.index });

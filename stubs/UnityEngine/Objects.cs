@@ -232,7 +232,6 @@ namespace UnityEngine
 	{
 		internal MonoBehaviour owner;
 		internal IEnumerator routine;
-		internal string method;
 		internal int frame;
 		internal float until;
 		internal WWW www;
@@ -241,12 +240,10 @@ namespace UnityEngine
 	public class MonoBehaviour : Behaviour
 	{
 		[NonSerialized] internal bool started;
-		public Coroutine StartCoroutine(string methodName) =>
-			StartCoroutine((IEnumerator)Host.Method(GetType(), methodName).Invoke(this, null), methodName);
-		public Coroutine StartCoroutine(IEnumerator routine) => StartCoroutine(routine, null);
-		Coroutine StartCoroutine(IEnumerator routine, string method)
+		public Coroutine StartCoroutine(string methodName) => StartCoroutine((IEnumerator)Host.Method(GetType(), methodName).Invoke(this, null));
+		public Coroutine StartCoroutine(IEnumerator routine)
 		{
-			var co = new Coroutine { owner = this, routine = routine, method = method };
+			var co = new Coroutine { owner = this, routine = routine };
 			if (Host.Step(co)) Host.coroutines.Add(co);
 			return co;
 		}
