@@ -18,8 +18,8 @@ namespace UnityEngine
 
 	public class Object
 	{
-		[NonSerialized] internal bool destroyed;
-		[NonSerialized] string _name;
+		internal bool destroyed;
+		string _name;
 		public virtual string name { get => _name; set => _name = value; }
 
 		public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
@@ -82,11 +82,11 @@ namespace UnityEngine
 
 	public class GameObject : Object
 	{
-		[NonSerialized] internal List<Component> components = new List<Component>();
-		[NonSerialized] internal bool asset, keep;
-		[NonSerialized] public Transform transform;
-		[NonSerialized] public string tag = "Untagged";
-		[NonSerialized] public int layer;
+		internal List<Component> components = new List<Component>();
+		internal bool asset, keep;
+		public Transform transform;
+		public string tag = "Untagged";
+		public int layer;
 
 		public GameObject(string name)
 		{
@@ -142,7 +142,7 @@ namespace UnityEngine
 
 	public class Component : Object
 	{
-		[NonSerialized] internal GameObject go;
+		internal GameObject go;
 		public GameObject gameObject => go;
 		public Transform transform => go.transform;
 		public override string name { get => go.name; set => go.name = value; }
