@@ -6,7 +6,6 @@ public class GoalTests
 {
 	static Player Car() => Game.playerManager._players.Single(p => p.enabled);
 	static Transform Goal() => GameObject.Find("GoalPrefab(Clone)").transform;
-	static string LastGui() => Host.Out.ToString().Split('\n').Last(l => l.StartsWith("gui:"));
 
 	static void Score()
 	{
@@ -40,14 +39,14 @@ public class GoalTests
 		Assert.Null(GameObject.Find("PlayerGuiPrefab(Clone)"));
 		Assert.Equal(PlayerStatus.GameOver, Car()._status);
 		Assert.False(Car()._camera.miniMapCamera.enabled);
-		Assert.Equal("gui: label \"Alice: 5\" | button \"Back to menu\"", LastGui());
+		Assert.Equal("gui: label \"Alice: 5\" | button \"Back to menu\"", Run.LastGui());
 
 		Game oldGame = Object.FindObjectOfType(typeof(Game)) as Game;
 		Host.Do("click Back to menu", "wait 0.5");
 		Assert.False(oldGame);
 		Assert.Equal(0, Application.loadedLevel);
 		Assert.Equal(NetworkPeerType.Disconnected, Network.peerType);
-		Assert.StartsWith("gui: texture \"title\" | field 0", LastGui());
+		Assert.StartsWith("gui: texture \"title\" | field 0", Run.LastGui());
 		Host.Do("click Host game", "wait 0.1");
 		Assert.True(Network.isServer);
 		Assert.Empty(Host.Errors);
@@ -58,20 +57,20 @@ public class GoalTests
 	{
 		Run.Boot();
 		Host.Do("wait 0.3", "tap Escape", "wait 0.1");
-		Assert.StartsWith("gui: texture \"title\"", LastGui());
+		Assert.StartsWith("gui: texture \"title\"", Run.LastGui());
 
 		Run.Race();
 		string dialog = "gui: label \"Leave the game?\" | button \"Yes\" | button \"No\"";
 		Host.Do("tap Escape", "wait 0.1");
-		Assert.Equal(dialog, LastGui());
+		Assert.Equal(dialog, Run.LastGui());
 		Host.Do("tap Escape", "wait 0.1");
-		Assert.Equal("gui: ", LastGui());
+		Assert.Equal("gui: ", Run.LastGui());
 		Host.Do("tap Escape", "wait 0.1", "click No", "wait 0.1");
-		Assert.Equal("gui: ", LastGui());
+		Assert.Equal("gui: ", Run.LastGui());
 		Assert.True(Game.logic._raceStarted);
 		Host.Do("tap Escape", "wait 0.1", "click Yes", "wait 0.5");
 		Assert.Equal(0, Application.loadedLevel);
-		Assert.StartsWith("gui: texture \"title\"", LastGui());
+		Assert.StartsWith("gui: texture \"title\"", Run.LastGui());
 	}
 
 	static float Bearing(Vector3 to)

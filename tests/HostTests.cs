@@ -24,7 +24,7 @@ public class HostTests
 		Host.Do("wait 0.3", "click Host game", "wait 0.1", "click Leave", "wait 0.1");
 		Assert.Equal(NetworkPeerType.Disconnected, Network.peerType);
 		Assert.Null(MasterServer.registered);
-		Assert.Contains("button \"Host game\"", Host.Out.ToString().Split('\n').Last(l => l.StartsWith("gui:")));
+		Assert.Contains("button \"Host game\"", Run.LastGui());
 		Host.Do("click Host game", "wait 0.1");
 		Assert.True(Network.isServer);
 		Assert.Equal(new[] { "Player" }, Game.playerManager.GetPlayerNames());

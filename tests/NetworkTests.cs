@@ -5,8 +5,6 @@ using Xunit;
 
 public class NetworkTests
 {
-	static string LastGui() => Host.Out.ToString().Split('\n').Last(l => l.StartsWith("gui:"));
-
 	static Peer Hosting()
 	{
 		Peer host = Run.Program("wait 0.3", "type 0 Hosty", "wait 0.1", "click Host game");
@@ -30,16 +28,23 @@ public class NetworkTests
 			.Select(m => new Vector3(float.Parse(m.Groups[1].Value), float.Parse(m.Groups[2].Value), float.Parse(m.Groups[3].Value))).ToArray();
 	}
 
+	/// <summary>This process joins a program that hosts; both are in the lobby once this returns.</summary>
+	static Peer Joined()
+	{
+		Run.Boot();
+		Peer host = Hosting();
+		Join();
+		Run.Until(() => Game.playerManager.GetPlayerNames().Length == 2);
+		return host;
+	}
+
 	[Fact]
 	public void AClientJoinsAndBothLobbiesListBoth()
 	{
-		Run.Boot();
-		using Peer host = Hosting();
-		Join();
-		Run.Until(() => Game.playerManager.GetPlayerNames().Length == 2);
+		using Peer host = Joined();
 		Assert.Equal(new[] { "Guest", "Hosty" }, Game.playerManager.GetPlayerNames());
 		Assert.Contains("label \"Connecting...\"", Host.Out.ToString());
-		Assert.Equal("gui: label \"Guest\" | label \"Hosty\" | button \"Leave\"", LastGui());
+		Assert.Equal("gui: label \"Guest\" | label \"Hosty\" | button \"Leave\"", Run.LastGui());
 		Assert.Equal("Connected to server...", Game.network.connectionInfo);
 		host.WaitFor("gui: label \"Hosty\" | label \"Guest\" | button \"Start game\"");
 	}
@@ -51,7 +56,7 @@ public class NetworkTests
 		Join();
 		Run.Until(() => Game.network.connectionInfo == "Could not connect to server...");
 		Host.Do("click Back", "wait 0.1");
-		Assert.StartsWith("gui: texture \"title\"", LastGui());
+		Assert.StartsWith("gui: texture \"title\"", Run.LastGui());
 
 		using Peer host = Hosting();
 		Game.info._gameVersion = "1";
@@ -59,16 +64,13 @@ public class NetworkTests
 		Connect();
 		Run.Until(() => Game.network.connectionInfo == "Disconnected from server...");
 		Assert.Equal(NetworkPeerType.Disconnected, Network.peerType);
-		Assert.Equal("gui: field 0 \"\" | button \"Connect\" | label \"Disconnected from server...\" | button \"Back\"", LastGui());
+		Assert.Equal("gui: field 0 \"\" | button \"Connect\" | label \"Disconnected from server...\" | button \"Back\"", Run.LastGui());
 	}
 
 	[Fact]
 	public void BothPeersBuildTheSameTrackAndRaceTogether()
 	{
-		Run.Boot();
-		using Peer host = Hosting();
-		Join();
-		Run.Until(() => Game.playerManager.GetPlayerNames().Length == 2);
+		using Peer host = Joined();
 		host.Say("click Start game");
 		Run.Until(() => Game.logic._raceStarted, 30);
 		host.WaitFor("Level 1 loaded\ngui: texture \"loading\"\ngui: \n");
@@ -107,7 +109,7 @@ public class NetworkTests
 		Run.Until(() => Network.isClient);
 		host.Say("click Leave");
 		Run.Until(() => !Network.isClient);
-		Assert.Equal("gui: field 0 \"\" | button \"Connect\" | label \"Disconnected from server...\" | button \"Back\"", LastGui());
+		Assert.Equal("gui: field 0 \"\" | button \"Connect\" | label \"Disconnected from server...\" | button \"Back\"", Run.LastGui());
 
 		host.Say("click Host game");
 		host.WaitFor("gui: label \"Hosty\" | button");

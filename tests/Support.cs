@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using UnityEngine;
 
@@ -21,6 +22,9 @@ static class Run
 		global::Program.Boot();
 		return output;
 	}
+
+	/// <summary>The GUI the host printed last.</summary>
+	public static string LastGui() => Host.Out.ToString().Split('\n').Last(l => l.StartsWith("gui:"));
 
 	/// <summary>Runs frames until the condition holds, failing after some real seconds.</summary>
 	public static void Until(Func<bool> condition, double seconds = 10)
