@@ -229,7 +229,7 @@ namespace UnityEngine
 		public static void DestroyPlayerObjects(NetworkPlayer owner)
 		{
 			DestroyOwned(owner.index);
-			Post(new Message { kind = 'D', sender = owner.index }, false, false);
+			Post(new Message { kind = 'D', sender = owner.index }, true, false);
 		}
 
 		static void DestroyOwned(int owner)
@@ -267,7 +267,7 @@ namespace UnityEngine
 			if (isServer && buffered) buffer.Add(m);
 			lock (peers)
 				foreach (Peer p in peers)
-					if (p != from && p.player.index > 0 && (toAll || m.mode < 0 && m.target == p.player.index || m.kind == 'D' || m.kind == 'I'))
+					if (p != from && p.player.index > 0 && (toAll || m.mode < 0 && m.target == p.player.index))
 						Write(p, m);
 		}
 
