@@ -59,8 +59,13 @@ public class NetworkTests
 		Assert.StartsWith("gui: texture \"title\"", Run.LastGui());
 
 		using Peer host = Hosting();
+		Host.Do("click Join game", "wait 0.1", "click Connect", "wait 0.5");
+		Assert.Equal(NetworkPeerType.Disconnected, Network.peerType);
+		Assert.Equal("gui: field 0 \"\" | button \"Connect\" | label \"Connecting...\" | button \"Back\"", Run.LastGui());
+		Connect();
+		Run.Until(() => Network.isClient);
+		Host.Do("click Leave", "wait 0.1");
 		Game.info._gameVersion = "1";
-		Host.Do("click Join game", "wait 0.1");
 		Connect();
 		Run.Until(() => Game.network.connectionInfo == "Disconnected from server...");
 		Assert.Equal(NetworkPeerType.Disconnected, Network.peerType);

@@ -18,7 +18,7 @@ namespace UnityEngine
 {
 	public enum RPCMode { Server, Others, All, OthersBuffered, AllBuffered }
 	public enum NetworkPeerType { Disconnected, Server, Client, Connecting }
-	public enum NetworkConnectionError { NoError, ConnectionFailed, CreateSocketOrThreadFailure }
+	public enum NetworkConnectionError { NoError, ConnectionFailed, CreateSocketOrThreadFailure, EmptyConnectTarget }
 	public enum NetworkDisconnection { LostConnection, Disconnected }
 	public enum ConnectionTesterStatus
 	{
@@ -157,6 +157,7 @@ namespace UnityEngine
 
 		public static NetworkConnectionError Connect(string host, int port)
 		{
+			if (string.IsNullOrWhiteSpace(host)) return NetworkConnectionError.EmptyConnectTarget;
 			peerType = NetworkPeerType.Connecting;
 			new Thread(() =>
 			{
