@@ -39,6 +39,10 @@ public class GoalTests
 		Assert.Null(GameObject.Find("PlayerGuiPrefab(Clone)"));
 		Assert.Equal(PlayerStatus.GameOver, Car()._status);
 		Assert.False(Car()._camera.miniMapCamera.enabled);
+		// The overview centres on the track and the camera heads for the spot above it.
+		var pieces = Game.levelManager._levelElements;
+		Run.Near(pieces.Aggregate(Vector3.zero, (sum, e) => sum + e.transform.position) / pieces.Count, GameObject.Find("CameraCenter").transform.position);
+		Run.Near(GameObject.Find("CameraStart").transform.position, GameObject.Find("TargetCameraPos").transform.position);
 		Assert.Equal("gui: label \"Alice: 5\" | button \"Back to menu\"", Run.LastGui());
 
 		Game oldGame = Object.FindObjectOfType(typeof(Game)) as Game;

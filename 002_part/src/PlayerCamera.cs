@@ -44,7 +44,8 @@ public class PlayerCamera : PlayerBehaviour {
 				break;
 			case PlayerStatus.GameOver:
 				SetGameOverPos();
-				targetCameraPos.localPosition = cameraStart.position;
+				targetCameraPos.parent = null;
+				targetCameraPos.position = cameraStart.position;
 				break;
 		}
 	}
@@ -82,7 +83,7 @@ public class PlayerCamera : PlayerBehaviour {
 			newPosition += le.gameObject.transform.position;
 		}
 
-		newPosition /= Game.levelManager._levelElements.Count - 1;
+		newPosition /= Game.levelManager._levelElements.Count;
 		centerOfTracks.position = newPosition;
 
 		box = new GameObject ("TrackBox");
