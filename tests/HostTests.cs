@@ -43,6 +43,9 @@ public class HostTests
 		Assert.Equal(new[] { LevelElementType.Start, LevelElementType.Standard, LevelElementType.Standard, LevelElementType.Abyss1, LevelElementType.Standard },
 			Game.levelManager._levelElements.Select(e => e.type));
 		Assert.True(Game.levelManager.previewElement);
+		// The backdrop's track is gone: the lowest point and the level prefix are the new level's.
+		Assert.Equal(Game.levelManager._levelElements.Min(e => e.transform.position.y), Game.levelManager._lowestElementY);
+		Assert.Equal(1, Game.loader.lastLevelPrefix);
 
 		Player player = Game.playerManager._players.Single();
 		Assert.True(player._controller && player._physics && player._wheels && player._camera && player._graphics && player._sound);

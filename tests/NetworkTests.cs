@@ -97,6 +97,13 @@ public class NetworkTests
 		// A client that leaves is dropped with its car.
 		Network.Disconnect();
 		Run.Until(() => Found(host, "PlayerPrefab(Clone)").Length == 1);
+
+		// Back on the menu after the game, the host hosts again and a new player joins.
+		host.Say("tap Escape", "wait 0.2", "click Yes", "wait 1", "click Host game");
+		host.WaitFor("gui: label \"Player\" | button \"Start game\"");
+		Run.Boot();
+		Join();
+		host.WaitFor("gui: label \"Player\" | label \"Guest\" | button \"Start game\"");
 	}
 
 	[Fact]

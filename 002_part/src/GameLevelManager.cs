@@ -84,6 +84,7 @@ public class GameLevelManager : GameBehaviour
         // Resets the obstacle counter: every added element adds 0.05, so starting at 0.1 the first
         // obstacle comes after 18 elements.
         _elementPitch = 0.1f;
+        _lowestElementY = float.MaxValue;
         
         foreach (GameLevelElement element in _levelElements)
             if (element) Destroy(element.gameObject);

@@ -26,7 +26,7 @@ public class GameLoader : GameBehaviour
         Network.RemoveRPCsInGroup(0);
         Network.RemoveRPCsInGroup(1);
         _clientsReady = 0;
-        networkView.RPC("RPCLoadLevel", RPCMode.AllBuffered, "Level", lastLevelPrefix);
+        networkView.RPC("RPCLoadLevel", RPCMode.AllBuffered, "Level", lastLevelPrefix + 1);
     }
     
     public void ResetGame()

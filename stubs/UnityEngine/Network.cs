@@ -105,7 +105,7 @@ namespace UnityEngine
 			incoming.Clear();
 			sendingDisabled.Clear();
 			isMessageQueueRunning = true;
-			nextView = levelPrefix = testPolls = 0;
+			nextView = testPolls = 0;
 			MasterServer.registered = null;
 		}
 
@@ -195,6 +195,7 @@ namespace UnityEngine
 			listener?.Stop();
 			listener = null;
 			buffer.Clear();
+			levelPrefix = 0;
 			peerType = NetworkPeerType.Disconnected;
 			player = new NetworkPlayer(0);
 		}
