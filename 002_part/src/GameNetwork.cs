@@ -203,7 +203,7 @@ public class GameNetwork : GameBehaviour
                 
             case ConnectionTesterStatus.PublicIPNoServerStarted:
                 testMessage = "Public IP address but server not initialized, it must be started to check server accessibility. Restart connection test when ready.";
-                // doneTesting stays false here, so polling continues without end.
+                doneTesting = true;
                 break;
                 
             case ConnectionTesterStatus.LimitedNATPunchthroughPortRestricted:    
