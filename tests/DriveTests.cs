@@ -189,6 +189,9 @@ public class DriveTests
 		MotorSoundController motor = Object.FindObjectOfType(typeof(MotorSoundController)) as MotorSoundController;
 		Assert.InRange(motor.rpm, Car()._wheels.engineRPM * 2 + 400, Car()._wheels.engineRPM * 2 + 600);
 		Assert.True(motor.load > 0);
+		// The layers share one pitch curve, so they play at one pitch.
+		Assert.Equal(motor.idleSound.audio.pitch, motor.onSounds[0].audio.pitch);
+		Assert.Equal(motor.idleSound.audio.pitch, motor.offSounds[0].audio.pitch);
 		Assert.Equal(0, Game.sound.music.GetComponent<AudioHighPassFilter>().cutoffFrequency, 0);
 		Car().transform.position += new Vector3(0, 500, 0);
 		Host.Do("wait 1");

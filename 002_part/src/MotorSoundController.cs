@@ -46,9 +46,7 @@ public class MotorSoundController : MonoBehaviour
 		foreach(MotorSound motorSound in offSounds)
 		{
 			motorSound.audio.volume = motorSound.volumeCurve.Evaluate(rpmProportion) * offLoadVolumeMult;
-			// Pitch is scaled by rpmProportion again, so low RPM drops pitch well below the curve
-			// value.
-			motorSound.audio.pitch = rpmProportion * motorSound.pitchCurve.Evaluate(rpmProportion);
+			motorSound.audio.pitch = motorSound.pitchCurve.Evaluate(rpmProportion);
 			
 			if(motorSound.audio.isPlaying)
 			{
@@ -72,7 +70,7 @@ public class MotorSoundController : MonoBehaviour
 		foreach(MotorSound motorSound in onSounds)
 		{
 			motorSound.audio.volume = motorSound.volumeCurve.Evaluate(rpmProportion) * onLoadVolumeMult;
-			motorSound.audio.pitch = rpmProportion * motorSound.pitchCurve.Evaluate(rpmProportion);
+			motorSound.audio.pitch = motorSound.pitchCurve.Evaluate(rpmProportion);
 			
 			if(motorSound.audio.isPlaying)
 			{
