@@ -101,7 +101,7 @@ public class GoalTests
 		other.enabled = other._controller.enabled = false;
 		Game.playerManager._players.Add(other);
 		Host.Do("wait 1");
-		Assert.InRange(Bearing(Game.levelManager._levelElements[3].transform.position), 0, 2);
+		Assert.InRange(Bearing(Game.levelManager._levelElements[4].transform.position), 0, 2);
 	}
 
 	[Fact]

@@ -282,8 +282,8 @@ public class GameLevelManager : GameBehaviour
     
     public int GetLevelElementId(GameLevelElement _element)
     {
-        // The search starts at index 1, so element 0 is never found and gives -1.
-        int id = _levelElements.IndexOf(_element, 1);
+        // -1 when the element is not in the list.
+        int id = _levelElements.IndexOf(_element);
         return id;
     }
     
