@@ -193,6 +193,8 @@ public class PlayerWheels : PlayerBehaviour
 
 		grounded = false;
 		wheelsRPM = 0;
+		forwardSlip = 0;
+		sidewaysSlip = 0;
 		foreach (PlayerWheel wheel in _player.wheels)
 		{
 			if(_backward)
@@ -208,8 +210,6 @@ public class PlayerWheels : PlayerBehaviour
 
             grounded |= wheel.grounded;
             wheelsRPM += Mathf.Abs(wheel.wheelCollider.rpm);
-			// These sums are not reset before the loop, so the averages carry over from earlier
-			// frames.
 			forwardSlip += Mathf.Abs(wheel.forwardSlip);
 			sidewaysSlip += Mathf.Abs(wheel.sidewaysSlip);
 		}
