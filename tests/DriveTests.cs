@@ -176,7 +176,6 @@ public class DriveTests
 		Put(Game.levelManager.GetLastElement(), 5);
 		Host.Do("wait 0.05");
 		Assert.Equal(65625f, wheel.motorTorque, 0);
-		Car().SetStatus(PlayerStatus.Car);
 		Assert.Equal(1f, wheel.forwardFriction.stiffness);
 		Assert.Equal(0.3f, wheel.sidewaysFriction.stiffness);
 	}

@@ -179,6 +179,11 @@ public class PlayerWheel : PlayerBehaviour
 					carForwardStiffness = 0.1f;
 					carSidewaysStiffness = 0.03f;
 				}
+				if (_player._status == PlayerStatus.Car)
+				{
+					SetForwardFriction(true);
+					SetSidewaysFriction(true);
+				}
 			}
 		}
 		else
