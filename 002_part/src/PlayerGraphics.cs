@@ -99,7 +99,7 @@ public class PlayerGraphics : PlayerBehaviour {
 					Vector3 screenPos = _player._camera.playerCamera.WorldToScreenPoint(cPlayerObject.transform.position + new Vector3(0, 6, 0));
 					gui.enemyPlayers[i].pixelOffset = screenPos;
 					gui.enemyPlayers[i].text = cPlayer.name;
-					gui.enemyPlayers[i].material.color = new Color(cPlayer.color.r, cPlayer.color.b, cPlayer.color.g, 0.6f);
+					gui.enemyPlayers[i].material.color = new Color(cPlayer.color.r, cPlayer.color.g, cPlayer.color.b, 0.6f);
 					if (screenPos.z > 0 && cPlayer.name != Game.playerManager.GetPlayerInfo(Network.player).name) {
 						gui.enemyPlayers[i].pixelOffset = screenPos;
 					} else {
