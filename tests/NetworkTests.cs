@@ -23,8 +23,11 @@ public class NetworkTests
 	/// <summary>Where the host program says objects of that name are.</summary>
 	static Vector3[] Found(Peer host, string name)
 	{
+		int from = host.Output.Length;
 		host.Say("find " + name, "find End");
-		return Regex.Matches(host.WaitFor("found " + name).Split("no End")[0], @"\((\S+), (\S+), (\S+)\)")
+		host.WaitFor("found " + name);
+		host.WaitFor("no End");
+		return Regex.Matches(host.Output.Substring(host.Output.IndexOf("found " + name, from)).Split("no End")[0], @"\((\S+), (\S+), (\S+)\)")
 			.Select(m => new Vector3(float.Parse(m.Groups[1].Value), float.Parse(m.Groups[2].Value), float.Parse(m.Groups[3].Value))).ToArray();
 	}
 
