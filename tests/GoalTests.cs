@@ -9,6 +9,9 @@ public class GoalTests
 
 	static void Score()
 	{
+		// Out of the goal first: the goal may move on to where the car already is.
+		Car().transform.position = Goal().position + Vector3.up * 3000;
+		Host.Do("wait 0.05");
 		Car().transform.position = Goal().position + Vector3.up * 5;
 		Car().rigidbody.velocity = Vector3.zero;
 		Host.Do("wait 0.1");
