@@ -25,14 +25,14 @@ public class GamePlayerManager : GameBehaviour
         
         _colors = new Color[]
         {
-            ConvertColorRBG(210, 19, 13),
-            ConvertColorRBG(14, 116, 39),
-            ConvertColorRBG(13, 98, 93),
-            ConvertColorRBG(255, 232, 25)
+            ConvertColorRGB(210, 19, 13),
+            ConvertColorRGB(14, 116, 39),
+            ConvertColorRGB(13, 98, 93),
+            ConvertColorRGB(255, 232, 25)
         };
     }
     
-    private Color ConvertColorRBG(int r, int g, int b)
+    private Color ConvertColorRGB(int r, int g, int b)
     {
         // 0.003921569 is 1/255, so the byte 255 maps to 1.0.
         Color col = new Color(0.003921569f * r, 0.003921569f * g, 0.003921569f * b, 1.0f);
@@ -41,30 +41,30 @@ public class GamePlayerManager : GameBehaviour
     
     public int GetPlayerPosition(Player _inPlayer)
     {
-        float[] ids = new float[_players.Count];
+        float[] positions = new float[_players.Count];
         
         for (int i = 0; i < _players.Count; i++) 
-            ids[i] = _players[i]._controller._position;
+            positions[i] = _players[i]._controller._position;
         
-        Array.Sort(ids);
+        Array.Sort(positions);
         
         // Rank 1 is the highest _position. Tied positions share the rank of the first match in
         // sorted order.
-        return _players.Count-Array.IndexOf(ids, _inPlayer._controller._position);
+        return _players.Count-Array.IndexOf(positions, _inPlayer._controller._position);
     }
     
     public Player GetLeader()
     {
-        float[] ids = new float[_players.Count];
+        float[] positions = new float[_players.Count];
     
-        for (int i = 0; i < _players.Count; i++) ids[i] = _players[i]._controller._position;
+        for (int i = 0; i < _players.Count; i++) positions[i] = _players[i]._controller._position;
         
-        Array.Sort(ids);
+        Array.Sort(positions);
         
         for (int i = 0; i < _players.Count; i++)
         {
             // With tied positions, the first player in the list wins.
-            if (_players[i]._controller._position == ids[ids.Length-1]) 
+            if (_players[i]._controller._position == positions[positions.Length-1]) 
                 return _players[i];
         }
         
