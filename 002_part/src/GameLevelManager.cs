@@ -251,10 +251,7 @@ public class GameLevelManager : GameBehaviour
     public Vector3 GetElementPosition(int id)
     {
         if (GetLastElement())
-        {
-            Vector3 pos = GetLastElement().endPoint.position;
-            return pos;
-        }
+            return GetLastElement().endPoint.position;
     
         return Vector3.zero;
     }
@@ -262,10 +259,7 @@ public class GameLevelManager : GameBehaviour
     public Vector3 GetElementRotation(int id)
     {
         if (GetLastElement())
-        {
-            Vector3 rot = GetLastElement().endPoint.eulerAngles;
-            return rot;
-        }
+            return GetLastElement().endPoint.eulerAngles;
         
         return Vector3.zero;
     }
@@ -283,8 +277,7 @@ public class GameLevelManager : GameBehaviour
     public int GetLevelElementId(GameLevelElement _element)
     {
         // -1 when the element is not in the list.
-        int id = _levelElements.IndexOf(_element);
-        return id;
+        return _levelElements.IndexOf(_element);
     }
     
     public GameLevelElement GetLastElement()

@@ -35,8 +35,7 @@ public class GamePlayerManager : GameBehaviour
     private Color ConvertColorRGB(int r, int g, int b)
     {
         // 0.003921569 is 1/255, so the byte 255 maps to 1.0.
-        Color col = new Color(0.003921569f * r, 0.003921569f * g, 0.003921569f * b, 1.0f);
-        return col;
+        return new Color(0.003921569f * r, 0.003921569f * g, 0.003921569f * b, 1.0f);
     }
     
     public int GetPlayerPosition(Player _inPlayer)

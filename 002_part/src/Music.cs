@@ -3,7 +3,7 @@ using UnityEngine;
 /// <summary>
 /// Filter is required so GetComponent in Awake always finds it.
 /// </summary>
-[RequireComponentAttribute(typeof(AudioHighPassFilter))]
+[RequireComponent(typeof(AudioHighPassFilter))]
 public class Music : MonoBehaviour 
 {
 	AudioHighPassFilter highPass;

@@ -25,8 +25,8 @@ public class PlayerCamera : PlayerBehaviour {
 	public override void Init(Player _inPlayer) {
 		base.Init(_inPlayer);
 		cameraStart = GameObject.Find( "CameraStart" ).transform;
-		playerCamera = ( Instantiate( (GameObject)_player.cameraPrefab, cameraStart.position, cameraStart.rotation ) as GameObject ).GetComponent<Camera>();
-		miniMapCamera = ( Instantiate( (GameObject)_player.miniMapPrefab ) as GameObject ).GetComponent<Camera>();
+		playerCamera = ( Instantiate( _player.cameraPrefab, cameraStart.position, cameraStart.rotation ) as GameObject ).GetComponent<Camera>();
+		miniMapCamera = ( Instantiate( _player.miniMapPrefab ) as GameObject ).GetComponent<Camera>();
 		
 		lookAt = transform.Find("LookAt");
 		targetCameraPos = new GameObject("TargetCameraPos").transform;

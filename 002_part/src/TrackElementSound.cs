@@ -1,6 +1,6 @@
 using UnityEngine;
 
-[RequireComponentAttribute(typeof(AudioLowPassFilter))]
+[RequireComponent(typeof(AudioLowPassFilter))]
 public class TrackElementSound : MonoBehaviour
 {
 	AudioLowPassFilter lowPass;
